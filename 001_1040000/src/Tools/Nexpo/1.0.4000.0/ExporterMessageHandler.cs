@@ -1,0 +1,4 @@
+namespace Microsoft.WindowsInstaller.NativeExporter
+{
+	public delegate void ExporterMessageHandler(string Message);
+}
