@@ -235,7 +235,7 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 				}
 				else
 				{
-					match = Regex.Match(line, @"\/\/ end of class DllExportAttribute");
+					match = Regex.Match(line, @"\/\/ end of class\b.*\bDllExportAttribute");
 					if (match.Success)
 					{
 						// ending class definition of predefined DllExportAttribute class
