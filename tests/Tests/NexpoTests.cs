@@ -50,11 +50,11 @@ namespace Tests
 			return output;
 		}
 
-		private string NewDatabase()
+		private string NewDatabase(string table)
 		{
 			string database = Path.Combine(this.workDir, "setup.msi");
 			int exitCode;
-			Start("msibuild", string.Format("\"{0}\" -q \"CREATE TABLE `Binary` (`Name` CHAR(72) NOT NULL, `Data` OBJECT NOT NULL PRIMARY KEY `Name`)\"", database), out exitCode);
+			Start("msibuild", string.Format("\"{0}\" -q \"CREATE TABLE `{1}` (`Name` CHAR(72) NOT NULL, `Data` OBJECT NOT NULL PRIMARY KEY `Name`)\"", database, table), out exitCode);
 			Assert.Equal(0, exitCode);
 			return database;
 		}
@@ -104,7 +104,7 @@ namespace Tests
 		[Fact]
 		public void ImportsIntoTheBinaryTable()
 		{
-			string database = this.NewDatabase();
+			string database = this.NewDatabase("Binary");
 			Assert.Contains("Importing stream completed successfully...", this.Export(string.Format("\"/database:{0}\" /streamname:Calc", database)));
 			this.AssertStream(database, "Calc");
 			this.Export(string.Format("\"/database:{0}\"", database));
@@ -112,12 +112,15 @@ namespace Tests
 		}
 
 		[Fact]
-		public void ImportIntoNoDatabaseFails()
+		public void ImportIntoNoDatabaseOrNoBinaryTableFails()
 		{
 			int exitCode;
 			string output = Nexpo(string.Format("\"{0}\" \"{1}\" \"/database:{0}\"", Path.Combine(binDir, "Calc.dll"), Path.Combine(this.workDir, "out.dll")), out exitCode);
 			Assert.Equal(1, exitCode);
 			Assert.EndsWith("The system cannot open the device or file specified.\n", output);
+			output = Nexpo(string.Format("\"{0}\" \"{1}\" \"/database:{2}\"", Path.Combine(binDir, "Calc.dll"), Path.Combine(this.workDir, "out.dll"), this.NewDatabase("Other")), out exitCode);
+			Assert.Equal(1, exitCode);
+			Assert.EndsWith("SQL query syntax invalid or unsupported.\n", output);
 		}
 	}
 }

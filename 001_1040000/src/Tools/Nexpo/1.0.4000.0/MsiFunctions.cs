@@ -88,6 +88,10 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 				MsiCloseHandle(hRecord);
 				MsiCloseHandle(hDatabaseView);
 			}
+			else
+			{
+				throw new InstallerException(resu);
+			}
 		}
 	}
 }
