@@ -17,17 +17,17 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 		private string outputfile;
 		private string ildasmpath;
 		private string ilasmpath;
-		private Encoding exporttype;
+		private Encoding encoding;
 
 		public event ExporterMessageHandler ExporterMessage;
 
 		private ArrayList resourceList = null;
 
-		public Exporter(string inputFile, string outputFile, Encoding exportType, string ildasmPath, string ilasmPath)
+		public Exporter(string inputFile, string outputFile, Encoding encoding, string ildasmPath, string ilasmPath)
 		{
 			this.inputfile = inputFile;
 			this.outputfile = outputFile;
-			this.exporttype = exportType;
+			this.encoding = encoding;
 			this.ildasmpath = ildasmPath;
 			this.ilasmpath = ilasmPath;
 		}
@@ -39,8 +39,8 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 			string tempSubDirectory = this.CreateTempSubDirectory();
 			try
 			{
-				string disasseblyInputFile = Path.Combine(tempSubDirectory, "ILInput.il");
-				string disasseblyOutPutFile = Path.Combine(tempSubDirectory, "ILOutput.il");
+				string disassemblyInputFile = Path.Combine(tempSubDirectory, "ILInput.il");
+				string disassemblyOutputFile = Path.Combine(tempSubDirectory, "ILOutput.il");
 
 				string outputDir = Path.GetDirectoryName(this.outputfile);
 
@@ -51,18 +51,18 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 				}
 
 				// ildasm.exe
-				this.Disassemble(this.inputfile, disasseblyInputFile);
+				this.Disassemble(this.inputfile, disassemblyInputFile);
 
-				using (TextReader tr = new StreamReader(disasseblyInputFile, this.exporttype))
+				using (TextReader tr = new StreamReader(disassemblyInputFile, this.encoding))
 				{
-					using (TextWriter tw = new StreamWriter(disasseblyOutPutFile, false, this.exporttype))
+					using (TextWriter tw = new StreamWriter(disassemblyOutputFile, false, this.encoding))
 					{
 						this.DllExport(tr, tw);
 					}
 				}
 
 				// ilasm.exe
-				this.Assemble(disasseblyOutPutFile, outputfile, Debug);
+				this.Assemble(disassemblyOutputFile, outputfile, Debug);
 			}
 			catch(Exception ex)
 			{
@@ -85,7 +85,7 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 				expandString,
 				Path.Combine(System.Environment.CurrentDirectory, assemblyFile),
 				Path.GetFileName(ilFile),
-				(this.exporttype == Encoding.Unicode ? " /unicode" : (this.exporttype == Encoding.UTF8 ? " /utf8" : "")));
+				(this.encoding == Encoding.Unicode ? " /unicode" : (this.encoding == Encoding.UTF8 ? " /utf8" : "")));
 
 			this.resourceList = new ArrayList();
 			this.OnExporterMessage("Using ildasm.exe with this arguments: {0}", arguments);
@@ -206,8 +206,8 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 
 		private void DllExport(TextReader input, TextWriter output)
 		{
-			bool hasNoCorFlags = false;
-			bool hasDllExportAttribute = false;
+			bool hasCorFlags = false;
+			bool inDllExportAttribute = false;
 
 			string methodName = null;
 			IList fixups = new ArrayList();
@@ -231,7 +231,7 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 				if (match.Success)
 				{
 					// starting class definition of predefined DllExportAttribute class
-					hasDllExportAttribute = true;
+					inDllExportAttribute = true;
 				}
 				else
 				{
@@ -239,7 +239,7 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 					if (match.Success)
 					{
 						// ending class definition of predefined DllExportAttribute class
-						hasDllExportAttribute = false;
+						inDllExportAttribute = false;
 					}
 					else
 					{
@@ -276,22 +276,22 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 						}
 						else
 						{
-							if (!hasNoCorFlags)
+							if (!hasCorFlags)
 							{
 								match = Regex.Match(line, @"\.corflags\b");
 								if (match.Success)
 								{
 									line = ".corflags 0x00000002";
-									hasNoCorFlags = true;
+									hasCorFlags = true;
 								}
 								match = Regex.Match(line, @"\.class\b");
 								if (match.Success)
 								{
 									output.WriteLine(".corflags 0x00000002");
-									hasNoCorFlags = true;
+									hasCorFlags = true;
 								}
 							}
-							if (!hasDllExportAttribute)
+							if (!inDllExportAttribute)
 							{
 								// write this line
 								output.WriteLine(line);
