@@ -38,14 +38,14 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 		{
 			IntPtr msidbOpenModeTransact = new IntPtr(1);
 			IntPtr hDatabase;
-			uint resu = MsiOpenDatabase(databaseFileName, msidbOpenModeTransact, out hDatabase);
-			if(resu == ERROR_SUCCESS)
+			uint result = MsiOpenDatabase(databaseFileName, msidbOpenModeTransact, out hDatabase);
+			if(result == ERROR_SUCCESS)
 			{
 				AssignStream(hDatabase, streamFileName, streamName);
-				resu = MsiDatabaseCommit(hDatabase);
-				if(resu != ERROR_SUCCESS)
+				result = MsiDatabaseCommit(hDatabase);
+				if(result != ERROR_SUCCESS)
 				{
-					throw new InstallerException(resu);
+					throw new InstallerException(result);
 				}
 				else
 				{
@@ -54,35 +54,35 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 			}
 			else
 			{
-				throw new InstallerException(resu);
+				throw new InstallerException(result);
 			}
 		}
 
 		private static void AssignStream(IntPtr hDb, string streamFileName, string streamName)
 		{
-			uint resu;
+			uint result;
 			IntPtr hDatabaseView;
-			resu = MsiDatabaseOpenView(hDb, "SELECT `Name`, `Data` FROM `Binary`", out hDatabaseView);
-			if(resu == ERROR_SUCCESS)
+			result = MsiDatabaseOpenView(hDb, "SELECT `Name`, `Data` FROM `Binary`", out hDatabaseView);
+			if(result == ERROR_SUCCESS)
 			{
 				IntPtr hRecord = MsiCreateRecord(2);
 
-				resu = MsiRecordSetString(hRecord, 1, streamName);
-				if(resu != ERROR_SUCCESS)
+				result = MsiRecordSetString(hRecord, 1, streamName);
+				if(result != ERROR_SUCCESS)
 				{
-					throw new InstallerException(resu);
+					throw new InstallerException(result);
 				}
 
-				resu = MsiRecordSetStream(hRecord, 2, streamFileName);
-				if(resu != ERROR_SUCCESS)
+				result = MsiRecordSetStream(hRecord, 2, streamFileName);
+				if(result != ERROR_SUCCESS)
 				{
-					throw new InstallerException(resu);
+					throw new InstallerException(result);
 				}
 
-				resu = MsiViewModify(hDatabaseView, 3 /* MSIMODIFY_ASSIGN */, hRecord);
-				if(resu != ERROR_SUCCESS)
+				result = MsiViewModify(hDatabaseView, 3 /* MSIMODIFY_ASSIGN */, hRecord);
+				if(result != ERROR_SUCCESS)
 				{
-					throw new InstallerException(resu);
+					throw new InstallerException(result);
 				}
 
 				MsiCloseHandle(hRecord);
@@ -90,7 +90,7 @@ namespace Microsoft.WindowsInstaller.NativeExporter
 			}
 			else
 			{
-				throw new InstallerException(resu);
+				throw new InstallerException(result);
 			}
 		}
 	}
